@@ -6,6 +6,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
+[assembly: MelonInfo(typeof(Realism.Mod), "Realism", "3.3.0", "Realism developers")]
+
 namespace Realism;
 
 public sealed class Mod : MelonMod
@@ -1538,7 +1540,7 @@ public sealed class Mod : MelonMod
         if (ringingSource == null) throw new InvalidOperationException("Unity could not create the tinnitus AudioSource.");
         MethodInfo? create = clipType!.GetMethods(BindingFlags.Public | BindingFlags.Static)
             .FirstOrDefault(m => m.Name == "Create" && m.GetParameters().Length == 5);
-        ringingClip = create?.Invoke(null, new object[] { "Realism continuous 900 Hz ring", 44100, 1, 88200, false });
+        ringingClip = create?.Invoke(null, new object[] { "Realism continuous 900 Hz ring", 88200, 1, 44100, false });
         const double ringAngularFrequency = 2.0 * Math.PI * 900.0;
 
         // IL2CPP wrappers may expose the sample array as a wrapper type rather
