@@ -30,6 +30,8 @@ public sealed class Host
         if (fusion) Assembly.Load("LabFusion");
         Melon = MelonLoading.Load(Path.Combine(AppContext.BaseDirectory, "Realism.dll"));
         LoadLevel("Hub");
+        // The game runs on once the level is in; BoneLib's menu is ready by its first frame.
+        Frame();
     }
 
     public MelonMod Melon { get; }

@@ -26,7 +26,7 @@ public sealed class Session
         Console.SetOut(log);
         Host = new Host(mobile: false, fusion: false);
         // The first shot scans the loaded assemblies for projectile types, once, and may outlast its sparks.
-        Do("frames 1", "fire", "frames 1");
+        Do("fire", "frames 1");
     }
 
     public Host Host { get; }
