@@ -149,15 +149,20 @@ public sealed class Host
         }
     }
 
+    // The BoneMenu element that a path of labels names, from the root page down.
+    public static Element? Find(string path)
+    {
+        Element? element = Page.Root;
+        foreach (string name in path.Split('/'))
+            element = (element as Page)?.Elements.FirstOrDefault(child => child.Name == name);
+        return element;
+    }
+
     // PATH names pages and an element by their labels; a trailing + or - steps a number.
     private static void Press(string command)
     {
         bool step = command.EndsWith(" +") || command.EndsWith(" -");
-        string path = step ? command[..^2] : command;
-        Element? element = Page.Root;
-        foreach (string name in path.Split('/'))
-            element = (element as Page)?.Elements.FirstOrDefault(child => child.Name == name);
-        switch (element)
+        switch (Find(step ? command[..^2] : command))
         {
             case BoolElement toggle when !step:
                 toggle.Press();

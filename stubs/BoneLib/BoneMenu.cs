@@ -1,4 +1,5 @@
 // Stand-in for BoneLib's BoneMenu: pages of elements that a player presses in game.
+// Elements take a colour, as BoneLib's do, but nothing here draws it.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,35 +9,30 @@ namespace BoneLib.BoneMenu;
 public static class Menu
 {
     // BoneLib builds the menu once the game's UI is up, when the first level has loaded.
-    internal static void Ready() => Page.Root ??= new Page("BoneMenu", Color.white);
+    internal static void Ready() => Page.Root ??= new Page("BoneMenu");
 }
 
 public abstract class Element
 {
-    protected Element(string name, Color color)
-    {
-        Name = name;
-        Color = color;
-    }
+    protected Element(string name) => Name = name;
 
     public string Name { get; }
-    public Color Color { get; }
 }
 
 public sealed class Page : Element
 {
-    public Page(string name, Color color) : base(name, color) { }
+    public Page(string name) : base(name) { }
 
     public static Page? Root { get; internal set; }
     public List<Element> Elements { get; } = new();
 
-    public Page CreatePage(string name, Color color) => Add(new Page(name, color));
+    public Page CreatePage(string name, Color color) => Add(new Page(name));
 
     public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback)
-        => Add(new BoolElement(name, color, value, callback));
+        => Add(new BoolElement(name, value, callback));
 
     public FloatElement CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
-        => Add(new FloatElement(name, color, value, increment, min, max, callback));
+        => Add(new FloatElement(name, value, increment, min, max, callback));
 
     private T Add<T>(T element) where T : Element
     {
@@ -49,7 +45,7 @@ public sealed class BoolElement : Element
 {
     private readonly Action<bool> callback;
 
-    public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+    public BoolElement(string name, bool value, Action<bool> callback) : base(name)
     {
         Value = value;
         this.callback = callback;
@@ -69,7 +65,7 @@ public sealed class FloatElement : Element
 {
     private readonly Action<float> callback;
 
-    public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
+    public FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
     {
         Value = value;
         Increment = increment;

@@ -51,11 +51,9 @@ public class Object
     internal static void DestroyDue()
     {
         DateTime now = DateTime.UtcNow;
-        foreach (var entry in timedDestroys.Where(entry => entry.Due <= now).ToList())
-        {
-            timedDestroys.Remove(entry);
-            Destroy(entry.Target);
-        }
+        var due = timedDestroys.Where(entry => entry.Due <= now).ToList();
+        timedDestroys.RemoveAll(entry => entry.Due <= now);
+        foreach (var entry in due) Destroy(entry.Target);
     }
 }
 

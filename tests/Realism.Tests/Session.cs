@@ -52,12 +52,7 @@ public sealed class Session
         Do("frames 1");
     }
 
-    public static Element Element(string path)
-    {
-        Element? element = Page.Root;
-        foreach (string name in path.Split('/')) element = (element as Page)?.Elements.FirstOrDefault(child => child.Name == name);
-        return element ?? throw new ArgumentException("No menu element " + path);
-    }
+    public static Element Element(string path) => Host.Find(path) ?? throw new ArgumentException("No menu element " + path);
 
     public static GameObject[] Named(string name)
         => Object.FindObjectsOfType(typeof(GameObject)).Cast<GameObject>().Where(o => o.name == name).ToArray();
