@@ -119,7 +119,10 @@ public sealed class Mod : MelonMod
         sparks.Clear();
 
         foreach (SmokePuff puff in smokePuffs)
+        {
             Destroy(puff.GameObject, 0f);
+            Destroy(puff.Material, 0f);
+        }
         smokePuffs.Clear();
 
         // Cached materials are scene objects. Forget and destroy them before the
@@ -197,7 +200,7 @@ public sealed class Mod : MelonMod
             CreateBoneMenuBool(createBool, smokePage, "Enabled", colorType, white, smokeEnabled, EnableSmoke);
             CreateBoneMenuBool(createBool, tracerPage, "Enabled", colorType, white, tracersEnabled, EnableTracers);
             modPage = realism;
-            LoggerInstance.Msg("Realism BoneMenu pages for ringing, selectable muzzle flash styles, sparks, smoke and tracers added. Choose one of the four style toggles; its check mark marks the active style.");
+            LoggerInstance.Msg("Realism BoneMenu pages for ringing, selectable muzzle flash styles, sparks, smoke and tracers added. Choose one of the five style toggles; its check mark marks the active style.");
         }
         catch (Exception e)
         {
@@ -449,7 +452,7 @@ public sealed class Mod : MelonMod
     private static void ResetRingingAudio()
     {
         if (IsUnityObjectAlive(ringingGameObject)) Destroy(ringingGameObject, 0f);
-        else if (IsUnityObjectAlive(ringingClip)) Destroy(ringingClip, 0f);
+        if (IsUnityObjectAlive(ringingClip)) Destroy(ringingClip, 0f);
         ringingClip = null;
         ringingSource = null;
         ringingGameObject = null;
@@ -1169,6 +1172,7 @@ public sealed class Mod : MelonMod
         {
             SmokePuff old = smokePuffs[0];
             Destroy(old.GameObject, 0f);
+            Destroy(old.Material, 0f);
             smokePuffs.RemoveAt(0);
         }
 
@@ -1479,8 +1483,9 @@ public sealed class Mod : MelonMod
             float elapsed = (float)(DateTime.UtcNow - puff.Started).TotalSeconds;
             if (elapsed >= puff.Life)
             {
-                // Only the puff object is destroyed here.
+                // The puff's own material copy outlives its object in Unity, so destroy both.
                 Destroy(puff.GameObject, 0f);
+                Destroy(puff.Material, 0f);
                 smokePuffs.RemoveAt(index);
                 continue;
             }
@@ -1496,7 +1501,7 @@ public sealed class Mod : MelonMod
             }
             catch (Exception e)
             {
-                Destroy(puff.GameObject, 0f); smokePuffs.RemoveAt(index);
+                Destroy(puff.GameObject, 0f); Destroy(puff.Material, 0f); smokePuffs.RemoveAt(index);
                 LogEffectError(ref visualErrorLogged, "smoke animation", e);
             }
         }

@@ -25,6 +25,7 @@ public sealed class MenuTests
         session.Fresh();
         // BoneLib readies its menu with the first level, after the mod has loaded.
         Assert.True(session.Log.IndexOf("Realism BoneMenu pages") > session.Log.IndexOf("Scene loaded (Hub)"));
+        Assert.Contains("Choose one of the five style toggles; its check mark marks the active style.", session.Log);
         Assert.Equal(new[] { "Ear Ringing", "Muzzle Flash", "Sparks", "Smoke", "Bullet Tracers" },
             ((Page)Session.Element("Realism")).Elements.Select(element => element.Name));
         Assert.Equal(new[] { "Enabled", "Volume (%)" }, ((Page)Session.Element("Realism/Ear Ringing")).Elements.Select(element => element.Name));

@@ -17,9 +17,11 @@ public sealed class SceneTests
         session.Fresh();
         session.Do("fire", "frames 1");
         Material cached = Session.SparkHeads[0].GetComponent<Renderer>()!.sharedMaterial!;
+        Material puffCopy = Session.Puffs[0].GetComponent<Renderer>()!.sharedMaterial!;
         session.Host.Gun.Fire();
         Assert.Contains("[Realism] Scene unloading (Range); cleared transient Realism visuals and queued shots.", session.Do("scene Arena", "frames 1"));
         Assert.True(cached == null);
+        Assert.True(puffCopy == null);
         Assert.Empty(Session.SparkHeads);
         Assert.Empty(Session.Puffs);
         Assert.Empty(Session.TracerHeads);
@@ -35,6 +37,12 @@ public sealed class SceneTests
         Object.Destroy(first.gameObject);
         session.Do("frames 1", "fire", "frames 1");
         Assert.NotSame(first, Session.Ring);
+        Assert.True(Session.Ring!.isPlaying);
+        // A source lost on its own is rebuilt too, and its old clip goes with it.
+        AudioClip clip = Session.Ring.clip!;
+        Object.Destroy(Session.Ring);
+        session.Do("frames 1", "fire", "frames 1");
+        Assert.True(clip == null);
         Assert.True(Session.Ring!.isPlaying);
     }
 }

@@ -116,6 +116,8 @@ public sealed class ShotTests
         Assert.True(material.color.a < alpha);
         session.Do("frames 45");
         Assert.Empty(Session.Puffs);
+        // Reading the puff's material gave it its own copy, which goes with it.
+        Assert.True(material == null);
     }
 
     [Fact]
@@ -158,8 +160,11 @@ public sealed class ShotTests
     public void LiveEffects_AreCappedOldestFirst()
     {
         session.Fresh();
-        for (int shot = 0; shot < 22; shot++) session.Host.Gun.Fire();
+        session.Do("fire", "frames 1");
+        Material oldest = Session.Puffs[0].GetComponent<Renderer>()!.sharedMaterial!;
+        for (int shot = 0; shot < 21; shot++) session.Host.Gun.Fire();
         session.Do("frames 1");
+        Assert.True(oldest == null);
         Assert.Equal(36, Session.SparkHeads.Length);
         Assert.Equal(36, Session.SparkTails.Length);
         Assert.Equal(64, Session.Puffs.Length);
