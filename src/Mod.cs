@@ -385,7 +385,7 @@ public sealed class Mod : MelonMod
             vector3Type = FindType("UnityEngine.Vector3");
             bool fusionActive = FindType("LabFusion.Entities.NetworkPlayerManager") != null;
 
-            if ((muzzleFlashEnabled || sparksEnabled || smokeEnabled || tracersEnabled))
+            if (muzzleFlashEnabled || sparksEnabled || smokeEnabled || tracersEnabled)
             {
                 try
                 {
@@ -1239,7 +1239,7 @@ public sealed class Mod : MelonMod
         object? shader = null;
         foreach (string name in shaderNames) { shader = find?.Invoke(null, new object[] { name }); if (shader != null) break; }
         if (shader == null) throw new InvalidOperationException("Unity could not find a supported Realism effect shader.");
-        Type? materialType = FindType("UnityEngine.Material")!;
+        Type materialType = FindType("UnityEngine.Material")!;
         object? material = Activator.CreateInstance(materialType, shader);
         Type? colorType = FindType("UnityEngine.Color");
         object? color = Activator.CreateInstance(colorType!, r, g, b, alpha);
@@ -1521,7 +1521,6 @@ public sealed class Mod : MelonMod
         EnsureRingingAudio();
         ringingLevel = Math.Min(0.60f, ringingLevel + 0.10f);
         if (ringingUpdated == DateTime.MinValue) ringingUpdated = DateTime.UtcNow;
-        Type? sourceType = FindType("UnityEngine.AudioSource");
         if (!Convert.ToBoolean(Get(ringingSource, "isPlaying") ?? false)) Call(ringingSource, "Play");
     }
 
@@ -1543,7 +1542,7 @@ public sealed class Mod : MelonMod
         dontDestroy?.Invoke(null, new[] { ringingGameObject });
         ringingSource = AddUnityComponent(ringingGameObject, sourceType);
         if (ringingSource == null) throw new InvalidOperationException("Unity could not create the tinnitus AudioSource.");
-        MethodInfo? create = clipType!.GetMethods(BindingFlags.Public | BindingFlags.Static)
+        MethodInfo? create = clipType.GetMethods(BindingFlags.Public | BindingFlags.Static)
             .FirstOrDefault(m => m.Name == "Create" && m.GetParameters().Length == 5);
         ringingClip = create?.Invoke(null, new object[] { "Realism continuous 900 Hz ring", 88200, 1, 44100, false });
         const double ringAngularFrequency = 2.0 * Math.PI * 900.0;
