@@ -622,8 +622,8 @@ public sealed class Mod : MelonMod
         if (spawnSparks && !smokeStyleFlash)
         {
             // A smaller fixed spark count on mobile keeps rapid fire from spiking.
-            int sparkPuffs = mobile ? 3 : 8;
-            for (int i = 0; i < sparkPuffs; i++)
+            int sparkCount = mobile ? 3 : 8;
+            for (int i = 0; i < sparkCount; i++)
             {
                 float sideways = (float)(effectRandom.NextDouble() * 1.6 - 0.8);
                 float upward = (float)(effectRandom.NextDouble() * 1.6 - 0.8);
